@@ -156,7 +156,7 @@ public class ZNet : MonoBehaviour
     /// <summary>Chosen by the host before the network starts.</summary>
     public static bool m_isServer;
 
-    /// <summary>The world's network time, which the host sets.</summary>
+    /// <summary>The world's network time.</summary>
     public DateTime m_netTime = new DateTime(2026, 1, 1);
 
     private void Awake()

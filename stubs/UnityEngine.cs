@@ -78,11 +78,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
 
-        public override string name
-        {
-            get => gameObject.name;
-            set => gameObject.name = value;
-        }
+        public override string name => gameObject.name;
 
         internal Component Clone(GameObject owner)
         {
