@@ -157,7 +157,7 @@ public class ZNet : MonoBehaviour
     public static bool m_isServer;
 
     /// <summary>The world's network time.</summary>
-    public DateTime m_netTime = new DateTime(2026, 1, 1);
+    private readonly DateTime m_netTime = new DateTime(2026, 1, 1);
 
     private void Awake()
     {
