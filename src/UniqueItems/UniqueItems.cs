@@ -313,9 +313,9 @@ namespace BrasaVo.UniqueItems
     /// </summary>
     internal static class UniqueTargets
     {
-        internal static BrasaVo.Core.Setting<bool> Enabled;
-        internal static BrasaVo.Core.Setting<float> Minutes;
-        internal static BrasaVo.Core.Setting<bool> CoverSpawners;
+        internal static Setting<bool> Enabled;
+        internal static Setting<float> Minutes;
+        internal static Setting<bool> CoverSpawners;
 
         internal static readonly HashSet<string> Pickups = new HashSet<string>();
         internal static readonly HashSet<string> Spawners = new HashSet<string>();
